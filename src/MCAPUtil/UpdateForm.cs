@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows.Forms;
 using System.IO;
+using System.Xml;
 using MCAPUtil;
 using Microsoft.Win32.SafeHandles;
 using System.Runtime.InteropServices;
@@ -1169,6 +1170,49 @@ namespace MCAPUtil
             MCAP_device.EnableE300AutoRing();
 		}
 
+
+		/// <summary>
+		/// Loads the upgrade package: its version, its download tool and its profiles.
+		/// </summary>
+		private void InitializeApplication()
+		{
+			XmlDocument package = new XmlDocument();
+			McapProfile m = null;
+			string readError = null;
+
+			package.Load("Upgrade.xml");
+			this.TextUpgradeVersion.Text = "Upgrade Version: " + package.DocumentElement.GetAttribute("version");
+			useDfuUtil = (package.DocumentElement.GetAttribute("useDfuUtil") == "1") ? 1 : 0;
+			profiles = new ArrayList();
+			foreach (XmlNode item in package.DocumentElement.GetElementsByTagName("mcap")) {
+				m = new McapProfile();
+				readError = m.Read(item);
+				if (readError != "") {
+					this.TextOutput.AppendText("\r\nUpgrade package entry skipped: " + readError);
+				} else {
+					profiles.Add(m);
+					ComboMcapType.Items.Add(m.type);
+				}
+			}
+			if (ComboMcapType.Items.Count > 0)
+				ComboMcapType.SelectedIndex = 0;
+		}
+
+		/// <summary>
+		/// Starts the package's driver installer with the bootloader driver that the active
+		/// download tool needs; InstrallDrivers_Exited is told when it is done.
+		/// </summary>
+		private void InstallDrivers(int install, int options)
+		{
+			driversProc = new Process();
+			driversProc.StartInfo.FileName = "Tools\\dpinst.exe";
+			if (useDfuUtil != 0)     driversProc.StartInfo.Arguments = "/sw /path dfu-util";
+			else                     driversProc.StartInfo.Arguments = "/sw /path DFUAPP";
+			driversProc.EnableRaisingEvents = true;
+			driversProc.Exited += new System.EventHandler(this.InstrallDrivers_Exited);
+			driversInstalling = 1;
+			driversProc.Start();
+		}
 
 		/// <summary>
 		/// Clearing this flag lets the next diagnostic pass report that driver installation has
