@@ -1,7 +1,17 @@
 #!/bin/sh
 # Stand-in layout (see README): makes the folder given, a build's output folder, a run folder for
-# the program under Mono: the simulated box's HID library.
+# the program under Mono: the simulated box's HID library, the tool stand-ins in Tools/ and under
+# the names with a backslash that the program starts them by, and the package's sample images.
 set -e
 stubs=$(dirname "$(readlink -f "$0")")
 cd "$1"
 gcc -shared -fPIC -o libhidapi.so "$stubs/hidapi.c"
+mkdir -p Tools
+cp "$stubs/box.py" Tools/
+for tool in DFUAPP:dfuapp dfu-util:dfu_util dpinst:dpinst; do
+  cp "$stubs/${tool#*:}.py" "Tools/${tool%:*}.exe"
+  chmod +x "Tools/${tool%:*}.exe"
+  ln -sfn "Tools/${tool%:*}.exe" "Tools\\${tool%:*}.exe"
+done
+ln -sfn Tools 'Tools\'
+cp "$stubs"/*.bin .

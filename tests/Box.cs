@@ -87,6 +87,15 @@ namespace MCAPUtil.Tests
             typeof(Control).GetMethod("OnKeyDown", Any).Invoke(Form, new object[] { new KeyEventArgs(keys) });
         }
 
+        /// <summary>Runs action once, when the text box first shows text.</summary>
+        public void When(string text, Action action)
+        {
+            bool done = false;
+            Get<TextBox>("TextOutput").TextChanged += (s, e) => {
+                if (!done && Output.Contains(text)) { done = true; action(); }
+            };
+        }
+
         public void Dispose()
         {
             Form.Dispose();

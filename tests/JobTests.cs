@@ -82,6 +82,77 @@ namespace MCAPUtil.Tests
         }
 
         [Fact]
+        public void UpgradesTheProcessorFirmwareThroughDfuapp()
+        {
+            using (var box = new Box(Box.App("1.00").Replace("driver=2", "driver=0"))) {
+                box.PassUntil("Upgrade Complete");
+                string output = box.Output;
+                string[] steps = { "Installing Drivers...", "Starting the upgrade in: 5..", "MCAP in programming mode",
+                    "Downloading E300 Converter Upgrade", "#", "Performing Upgrade...", "E300 Version:      2.05", "Upgrade Complete" };
+                for (int i = 1; i < steps.Length; i++)
+                    Assert.True(output.IndexOf(steps[i - 1]) < output.IndexOf(steps[i]), steps[i] + " out of order in:\n" + output);
+                Assert.Equal("2.05", box["version"]);
+                Assert.Equal("application", box["mode"]);
+            }
+        }
+
+        [Fact]
+        public void RetriesADownloadThatCannotReachTheBoxThreeTimes()
+        {
+            using (var box = new Box("mode=bootloader; driver=2")) {
+                box.Key(Keys.Control | Keys.M);
+                box.When("Downloading", () => box["mode"] = "absent");
+                box.PassUntil("Error with upgrade package");
+                Assert.Equal(3, box.Output.Split(new[] { "Loading File: E300.bin" }, StringSplitOptions.None).Length - 1);
+            }
+        }
+
+        [Fact]
+        public void AToolThatCannotStartStopsUntilBootIsPressed()
+        {
+            string folder = TempFolder();
+            File.Copy(Path.Combine(Box.RunFolder, "Upgrade.xml"), Path.Combine(folder, "Upgrade.xml"));
+            using (var box = new Box("mode=bootloader; driver=3", folder)) {
+                box.Set("useDfuUtil", 1);
+                box.Pass();
+                Assert.Contains("Error with upgrade package", box.Output);
+                box.Pass();
+                Assert.Equal("Error occurred, please restart.", box.Device);
+                box.Key(Keys.Control | Keys.M);
+                box.Get<Button>("ButtonForce").PerformClick();
+                box.Pass();
+                Assert.Equal("MCAP in programming mode", box.Device);
+            }
+        }
+
+        [Fact]
+        public void UpgradesThroughDfuUtil()
+        {
+            using (var box = new Box("mode=bootloader; vid=14E3; pid=0706; name=E300 USB Converter; version=1.00; driver=3")) {
+                box.Set("useDfuUtil", 1);
+                box.PassUntil("Upgrade Complete");
+                Assert.Contains("[" + new string('#', 25) + "]", box.Output);
+                Assert.Contains("Done.", box.Output);
+                Assert.Equal("2.05", box["version"]);
+            }
+        }
+
+        [Fact]
+        public void WaitsForAndReplacesBootloaderDrivers()
+        {
+            using (var box = new Box("mode=bootloader; driver=0")) {
+                box.Key(Keys.Control | Keys.M);
+                box.Pass();
+                Assert.Contains("Waiting for Driver...", box.Output);
+                box["driver"] = "1";
+                box.PassUntil("Downloading E300 Converter Upgrade");
+                Assert.Contains("Incorrect Drivers Loaded, installing new drivers...", box.Output);
+                Assert.Equal("application", box["mode"]);
+                box.PassUntil("Driver Installation Finished");
+            }
+        }
+
+        [Fact]
         public void GetStatsShowsTheBoxDiagnosticsAndEyeStatus()
         {
             using (var box = new Box(Box.App("2.05"))) {
@@ -132,6 +203,18 @@ namespace MCAPUtil.Tests
                 Assert.Contains("Setting Fast mode for FPGA programming", box.Output);
                 box.Key(Keys.Back);
                 Assert.Equal("", box.Output);
+            }
+        }
+
+        [Fact]
+        public void StartChecksTheProgramBoxesSoTheNextPassUpgrades()
+        {
+            using (var box = new Box(Box.App("2.05"))) {
+                box.Pass();
+                Assert.Contains("No Upgrade Required", box.Output);
+                box.Get<Button>("buttonRestart").PerformClick();
+                box.Pass();
+                Assert.Equal("bootloader", box["mode"]);
             }
         }
     }

@@ -152,7 +152,7 @@ namespace MCAPUtil
 
 		
 			// In diagnostic mode the driver install is reported as finished once, when
-			// driversInstalling falls from 1 to 0 against the first value seen.
+			// driversInstalling falls from 1 to 0 since the last pass.
 			if( diagOutput != 0 ) {
 				if( last_drivers_installing_set == 0 ) {
 					last_drivers_installing_set = 1;
@@ -161,9 +161,9 @@ namespace MCAPUtil
 				if( driversInstalling == 0 && last_drivers_installing == 1 ) {
 					this.TextOutput.AppendText( "\r\nDriver Installation Finished" );
 					driversInstalled = 1;
+					driversProc = null;
 				}
-				driversProc = null;
-				driversInstalling = 0;
+				last_drivers_installing = driversInstalling;
 			}
 			// While STAPL Player runs, its output is collected on another thread. Each pass copies
 			// that text to the text box and empties the buffer.
@@ -576,7 +576,7 @@ namespace MCAPUtil
                                         }
 										this.TextOutput.Refresh();
 									}
-									last_line = str;
+									if (str != null) last_line = str;
 									str = reader.ReadLine();
 								}
 								// A run whose last line is the device-open message is treated as a
