@@ -7,11 +7,11 @@ stubs=$(dirname "$(readlink -f "$0")")
 cd "$1"
 gcc -shared -fPIC -o libhidapi.so "$stubs/hidapi.c"
 mkdir -p Tools
-cp "$stubs/box.py" Tools/
-for tool in DFUAPP:dfuapp dfu-util:dfu_util dpinst:dpinst; do
+cp "$stubs/box.py" "$stubs/FpgaProgrammer.ebn" Tools/
+for tool in DFUAPP:dfuapp dfu-util:dfu_util dpinst:dpinst "STAPL Player:stapl_player"; do
   cp "$stubs/${tool#*:}.py" "Tools/${tool%:*}.exe"
   chmod +x "Tools/${tool%:*}.exe"
   ln -sfn "Tools/${tool%:*}.exe" "Tools\\${tool%:*}.exe"
 done
 ln -sfn Tools 'Tools\'
-cp "$stubs"/*.bin .
+cp "$stubs"/*.bin "$stubs"/*.stp .

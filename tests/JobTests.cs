@@ -153,6 +153,47 @@ namespace MCAPUtil.Tests
         }
 
         [Fact]
+        public void ErasesThenProgramsTheFpga()
+        {
+            using (var box = new Box(Box.App("2.05") + "; idcode=029121CF; checksum=1234")) {
+                box.Pass();
+                box.Get<CheckBox>("CheckProgramFPGA").Checked = true;
+                box.PassUntil("FPGA Erased");
+                Assert.Contains("A3P060 KR FPGA detected", box.Output);
+                Assert.Contains("Erasing FPGA...", box.Output);
+                box.PassUntil("FPGA Done");
+                Assert.Contains("Programming FPGA...#", box.Output);
+                Assert.Contains("Verifying FPGA...", box.Output);
+                int sum = File.ReadAllBytes(Path.Combine(Box.RunFolder, "A3P060.stp")).Sum(b => b) & 0xFFFF;
+                Assert.Equal(sum.ToString("X4"), box["checksum"]);
+            }
+        }
+
+        [Fact]
+        public void FpgaImageFollowsTheIdcodeAndAFailedRunIsReported()
+        {
+            using (var box = new Box("mode=fpga; idcode=12345678; checksum=FFFF")) {
+                box.Get<CheckBox>("CheckProgramFPGA").Checked = true;
+                box.Pass();
+                Assert.Contains("No FPGA detected", box.Output);
+            }
+            string image = Path.Combine(Box.RunFolder, "A3PN060.stp");
+            File.Move(image, image + ".away");
+            try {
+                using (var box = new Box("mode=fpga; idcode=029521CF; checksum=FFFF")) {
+                    box.Key(Keys.Control | Keys.S);
+                    box.Get<CheckBox>("CheckProgramFPGA").Checked = true;
+                    box.PassUntil("Error Programming FPGA");
+                    Assert.Contains("A3PN060 FPGA detected", box.Output);
+                    Assert.Contains("Exit code = 1... Could not open file A3PN060.stp", box.Output);
+                    Assert.Equal("-v -u0 -aPROGRAM A3PN060.stp", box.Get<System.Diagnostics.Process>("STAPL_Player").StartInfo.Arguments);
+                }
+            } finally {
+                File.Move(image + ".away", image);
+            }
+        }
+
+        [Fact]
         public void GetStatsShowsTheBoxDiagnosticsAndEyeStatus()
         {
             using (var box = new Box(Box.App("2.05"))) {
