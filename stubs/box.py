@@ -3,10 +3,15 @@ MCAP_BOX (its keys: hidapi.c)."""
 import os
 
 
+def parse(lines):
+    """key=value lines, with # comments."""
+    return dict(line.rstrip("\n").split("=", 1) for line in lines if "=" in line and not line.startswith("#"))
+
+
 def load():
     try:
         with open(os.environ["MCAP_BOX"]) as f:
-            return dict(line.rstrip("\n").split("=", 1) for line in f if "=" in line)
+            return parse(f)
     except (KeyError, OSError):
         return {}
 
@@ -18,8 +23,5 @@ def save(state):
 
 def boot(state, image):
     """The box restarts on a downloaded image, whose key=value lines say what it then runs."""
-    for line in image.decode("ascii", "replace").splitlines():
-        if "=" in line and not line.startswith("#"):
-            key, value = line.split("=", 1)
-            state[key] = value
+    state.update(parse(image.decode("ascii", "replace").splitlines()))
     save(state)
