@@ -27,6 +27,14 @@ namespace MCAPUtil.Tests
                 Assert.Contains("Upgrade package entry skipped", box.Output);
                 Assert.Equal(1, box.Get<int>("useDfuUtil"));
             }
+            // With no usable entry no profile is known: a box in its bootloader and Get Stats still run.
+            File.WriteAllText(Path.Combine(folder, "Upgrade.xml"), "<package version=\"3.1\"><mcap profile=\"B\"/></package>");
+            using (var box = new Box("mode=bootloader; driver=2", folder)) {
+                box.Pass();
+                Assert.Contains("MCAP type not known", box.Output);
+                box.Get<Button>("ButtonDiag").PerformClick();
+                Assert.Contains("Status Information", box.Output);
+            }
         }
 
         [Fact]

@@ -384,7 +384,7 @@ namespace MCAPUtil
             }
 				
 
-			if( current_profile.id == "E300" && LabelEye.Visible == true ) {
+			if( current_profile != null && current_profile.id == "E300" && LabelEye.Visible == true ) {
 				
 				curCheckEvent = MCAP_device.CheckEvent();
 				if( !String.IsNullOrEmpty(curCheckEvent) ) {
@@ -1070,7 +1070,7 @@ namespace MCAPUtil
 			this.TextOutput.AppendText("\r\nStatus Information\r\n------------------");
             // Eye status is printed only for the E300 profile. It is read again here, although
             // eineMsg already holds a copy.
-            if (current_profile.id == "E300")
+            if (current_profile != null && current_profile.id == "E300")
             {
 			
 				s1 = MCAP_device.GetEye();
