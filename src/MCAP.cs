@@ -11,8 +11,8 @@ namespace MCAPUtil
 
         public MCAP()
         {
-            vid = (short)5347;
-            pid = (short)1798;
+            vid = 5347;
+            pid = 1798;
         }
 
         public unsafe int Open()
@@ -68,16 +68,15 @@ namespace MCAPUtil
         /* returns 1 if bootloder device is found, 0 otherwise */
         public int CheckForBootloader()
         {
-            int MCDevice = Module1.FindDevice((int)1137, (int)57173, 0);
-            return MCDevice;
+            return Module1.FindDevice(1137, 57173, 0);
         }
 
         /* returns 1 if device has FPGA_prog flag set, 0 otherwise */
         public unsafe int CheckForFpgaProg()
         {
             // Uses its own fixed ids and ignores the vid/pid fields set through setVid/setPid.
-            ushort myVid =(ushort)5347;
-            ushort myPid = (ushort)61440;
+            ushort myVid = 5347;
+            ushort myPid = 61440;
             int ret = 0;
         
             hid_device_* pDevice = Module1.hid_open(myVid, myPid, null, 1);
@@ -153,8 +152,7 @@ namespace MCAPUtil
 
         private unsafe int read_packet(byte* data)
         {
-            int ret =  read_packet(data, 400); // default timeout
-            return ret;
+            return read_packet(data, 400); // default timeout
         }
 
         private unsafe int read_packet(byte* data, uint timeout)
@@ -162,11 +160,9 @@ namespace MCAPUtil
             Thread.Sleep(10); // wait a bit so we actually see this work
 
             int buff = -1;
-            int status_read;
             long now;
             long end_time;
             int loop_count = 0;
-            int state;
             // Timeout is in milliseconds and a tick is 100 ns, so 400 ms becomes 400 * 10000 =
             // 4,000,000 ticks.
             end_time = DateTime.Now.Ticks + (timeout * 10000);
@@ -179,26 +175,25 @@ namespace MCAPUtil
 
             do
             {
-                state = Module1.bx;
-                switch (state)
+                switch (Module1.use_read_int)
                 {
                     case 0:
 
                         buff = Module1.hid_read(MCAP_handle, data, 65);
 
-                        if (Module1.bw == 0)
+                        if (Module1.read_confirmed == 0)
                         {
                             if (*data == 'x' || *data == 0)
                             {
                                 buff = Module1.hid_read_int(MCAP_handle, data, 65); // throw away first result
                                 if (buff > 0)
                                 {
-                                    Module1.bx = 1;
+                                    Module1.use_read_int = 1;
                                 }
                             }
                             else
                             {
-                                Module1.bw = 1;
+                                Module1.read_confirmed = 1;
                             }
                         }
                         break;
@@ -217,8 +212,7 @@ namespace MCAPUtil
 
             // On timeout this is the last read result, which can still be 0 or -1, so callers must
             // check it before using the data.
-            int ret = buff;
-            return ret; // >0 if read successful, 0 if no data available. -1 if read fail
+            return buff; // >0 if read successful, 0 if no data available. -1 if read fail
         }
     }
 } // namespace MCAPUtil
