@@ -6,8 +6,6 @@ using System.Diagnostics;
 using System.Windows.Forms;
 using System.IO;
 using System.Xml;
-using MCAPUtil;
-using Microsoft.Win32.SafeHandles;
 using System.Runtime.InteropServices;
 
 namespace MCAPUtil
@@ -128,18 +126,18 @@ namespace MCAPUtil
 			Process p = null;
 			string str = null;
 			string last_line = null;
-			int discard_ticks;
+			int fpga_checksum;
 			Process downloadProcess=null;
 			Stream fstream= null;
 			StreamReader reader = null;
 			int dfu_count;
 			char[] chars = null;
-			string tst = null;
+			string progress_char = null;
 			Exception dfuException = null;
 			string localDir=null;
 			string curCheckEvent=null;
 			int tryes;
-			int last_index;
+			int fpga_idcode;
 			int pos;
 			int attempt;
 			int found = 0;
@@ -148,7 +146,7 @@ namespace MCAPUtil
 			int start_bootloader = 0;
 			string gotVersion=null;
 			string gotManufacturer=null;
-			string last_status=null;
+			string fpga_info_file=null;
 
 		
 			// In diagnostic mode the driver install is reported as finished once, when
@@ -521,7 +519,7 @@ namespace MCAPUtil
 												this.TextOutput.AppendText("\r\n");
 
                                                 chars = new Char[1];
-                                                tst = "null";
+                                                progress_char = "null";
                                                 tryes=1;
 
 												// The dfu-util progress bar is echoed one character
@@ -529,15 +527,15 @@ namespace MCAPUtil
 												// shown, which halves the bar.
 												do {
 													reader.Read(chars,0,1);
-                                                    tst = new string(chars);
-                                                    if (tst.Contains("#"))
+                                                    progress_char = new string(chars);
+                                                    if (progress_char.Contains("#"))
                                                     {
-                                                        if (tryes != 0) this.TextOutput.AppendText( tst );
+                                                        if (tryes != 0) this.TextOutput.AppendText( progress_char );
 														tryes = tryes ^ 1;
                                                     }
-                                                    else this.TextOutput.AppendText(tst);
+                                                    else this.TextOutput.AppendText(progress_char);
 
-												} while (tst.Contains("]") == false && !downloadProcess.HasExited );
+												} while (progress_char.Contains("]") == false && !downloadProcess.HasExited );
 												chars = null;
 
 												str = reader.ReadLine();
@@ -628,31 +626,31 @@ namespace MCAPUtil
 			}
 
 			if( fpga_found != 0 && CheckProgramFPGA.Checked ) {
-				last_index=-1;
-				discard_ticks=0;
+				fpga_idcode=-1;
+				fpga_checksum=0;
 				tryes=-1;
-				last_status="";
+				fpga_info_file="";
                 
                 // The A3P060 file is preferred for the identification run, and the A3PN060 file is
                 // used when it is empty.
                 if (current_profile != null) {
 					if (!String.IsNullOrEmpty(current_profile.A3P060))
-						last_status = current_profile.A3P060;
-					else last_status = current_profile.A3PN060;
+						fpga_info_file = current_profile.A3P060;
+					else fpga_info_file = current_profile.A3PN060;
                 }
 
 				if (diagOutput != 0) {
-					this.TextOutput.AppendText("\r\nFlashing FPGA File: " + last_status);
+					this.TextOutput.AppendText("\r\nFlashing FPGA File: " + fpga_info_file);
 				}
 				// Up to three identification runs are made, counting attempt down from 2 to 0, and
 				// they stop once an IDCODE parses.
-				for (attempt=2; attempt >= 0 && last_index == -1; attempt--) {
+				for (attempt=2; attempt >= 0 && fpga_idcode == -1; attempt--) {
 					try {
 					
 						p= new Process();
 	                  	p.EnableRaisingEvents=false;
 	                  	p.StartInfo.FileName ="Tools\\STAPL Player.exe";
-	                  	p.StartInfo.Arguments="-v -u -r -aDEVICE_INFO " + last_status;
+	                  	p.StartInfo.Arguments="-v -u -r -aDEVICE_INFO " + fpga_info_file;
 
 						p.StartInfo.RedirectStandardOutput=true;
 	                  	p.StartInfo.UseShellExecute=false;
@@ -671,12 +669,12 @@ namespace MCAPUtil
 	                     				// the checksum skips "CHECKSUM: ". The rest of the line is
 	                     				// parsed as hexadecimal.
 	                     				str = str.Remove(0, pos+4);
-	                      				last_index = int.Parse(str, System.Globalization.NumberStyles.HexNumber);
+	                      				fpga_idcode = int.Parse(str, System.Globalization.NumberStyles.HexNumber);
 										tryes = attempt;
 	                    			} catch (Exception) {
 	                      				this.TextOutput.AppendText("\r\nError Getting FPGA IDCODE");
 	                      				error_occurred = 1;
-										last_index = -1;
+										fpga_idcode = -1;
 	                    			};
 	                   			}
 	                   			if (str.Contains("CHECKSUM:")) {
@@ -684,11 +682,11 @@ namespace MCAPUtil
 										op = "CHECKSUM: ";
 	                     				pos = str.LastIndexOf(op);
 	                     				str = str.Remove(0, pos + 10);
-	                     				discard_ticks= int.Parse(str, System.Globalization.NumberStyles.HexNumber);
+	                     				fpga_checksum= int.Parse(str, System.Globalization.NumberStyles.HexNumber);
 	                    			} catch (Exception) {
 	                      				this.TextOutput.AppendText("\r\nError Getting FPGA Checksum");
 	                      				error_occurred = 1;
-	                      				discard_ticks = 0;
+	                      				fpga_checksum = 0;
 	                    			};
 	                   			}
 	                 		}
@@ -705,21 +703,21 @@ namespace MCAPUtil
 				fpga_image="";
                 // The masks ignore the top bits of the IDCODE. The third mask also clears bit 24,
                 // so two codes that differ only there select the same image.
-                if ((last_index & 0xfffffff) == 43065807)       //A3P060 KR
+                if ((fpga_idcode & 0xfffffff) == 43065807)       //A3P060 KR
                 {
 					if (current_profile != null) {
 						fpga_image = current_profile.A3P060;
                     }
                     TextOutput.AppendText("\r\nA3P060 KR FPGA detected");
                 }
-                else if ((last_index & 0xfffffff) == 194060751) //A3P060 CH
+                else if ((fpga_idcode & 0xfffffff) == 194060751) //A3P060 CH
                 {
 					if (current_profile != null) {
 						fpga_image = current_profile.A3P060;
                     }
                     TextOutput.AppendText("\r\nA3P060 CH FPGA detected");
                 }
-                else if ((last_index & 0x6ffffff) == 43327951)  //A3PN060
+                else if ((fpga_idcode & 0x6ffffff) == 43327951)  //A3PN060
                 {
 					if (current_profile != null) {
 						fpga_image = current_profile.A3PN060;
@@ -742,7 +740,7 @@ namespace MCAPUtil
 						// A checksum of 0 or 0xFFFF is taken as a blank part and programmed
 						// directly. Any other value is erased first, and the program run happens
 						// on a later pass.
-						if (discard_ticks == 0 || discard_ticks  == 65535) {
+						if (fpga_checksum == 0 || fpga_checksum  == 65535) {
 							// Placeholder {0} is unused. With fpga_usb_quick 1 and image f.stp,
 							// the argument string is "-v -u1 -aPROGRAM f.stp".
 							op = String.Format( "-v -u{2} -aPROGRAM {1}", tryes, fpga_image,fpga_usb_quick);
@@ -1059,17 +1057,17 @@ namespace MCAPUtil
 
 			string s1;	
 			string diagMsg=null;
-			string eineMsg=null;
+			string eyeMsg=null;
 			
 			s1 = null;
 
 			diagMsg = MCAP_device.GetDiag();
 
-			eineMsg = MCAP_device.GetEye();
+			eyeMsg = MCAP_device.GetEye();
 
 			this.TextOutput.AppendText("\r\nStatus Information\r\n------------------");
             // Eye status is printed only for the E300 profile. It is read again here, although
-            // eineMsg already holds a copy.
+            // eyeMsg already holds a copy.
             if (current_profile != null && current_profile.id == "E300")
             {
 			
@@ -1200,7 +1198,7 @@ namespace MCAPUtil
 
 		/// <summary>
 		/// Starts the package's driver installer with the bootloader driver that the active
-		/// download tool needs; InstrallDrivers_Exited is told when it is done.
+		/// download tool needs; InstallDrivers_Exited is told when it is done.
 		/// </summary>
 		private void InstallDrivers(int install, int options)
 		{
@@ -1209,7 +1207,7 @@ namespace MCAPUtil
 			if (useDfuUtil != 0)     driversProc.StartInfo.Arguments = "/sw /path dfu-util";
 			else                     driversProc.StartInfo.Arguments = "/sw /path DFUAPP";
 			driversProc.EnableRaisingEvents = true;
-			driversProc.Exited += new System.EventHandler(this.InstrallDrivers_Exited);
+			driversProc.Exited += new System.EventHandler(this.InstallDrivers_Exited);
 			driversInstalling = 1;
 			driversProc.Start();
 		}
@@ -1218,7 +1216,7 @@ namespace MCAPUtil
 		/// Clearing this flag lets the next diagnostic pass report that driver installation has
 		/// finished.
 		/// </summary>
-		private void InstrallDrivers_Exited(object sender, System.EventArgs e)
+		private void InstallDrivers_Exited(object sender, System.EventArgs e)
 		{
 			driversInstalling = 0;
 		}
